@@ -34,7 +34,7 @@ public sealed class VelroTraTests : System.IDisposable
         Assert.Equal(70f, m_arena.Player.m_health);
     }
 
-    // The second hit is countered only because the block takes the sword's skill, not Blocking's.
+    // In the second case the counter holds only because its block uses the sword's skill, not Blocking's.
     [Theory]
     [InlineData(0f, 30f)]
     [InlineData(100f, 100f)]
