@@ -146,20 +146,9 @@ public class Attack
 
     private HitData CreateHit(Character target)
     {
-        var shared = m_weapon.m_shared;
-        var hit = new HitData
-        {
-            m_damage = m_weapon.GetDamage(),
-            m_point = target.transform.position,
-            m_dir = (target.transform.position - m_character.transform.position).normalized,
-            m_blockable = shared.m_blockable,
-            m_dodgeable = shared.m_dodgeable,
-            m_staggerMultiplier = m_staggerMultiplier,
-            m_skill = shared.m_skillType,
-            m_skillRaiseAmount = m_raiseSkillAmount
-        };
-        hit.SetAttacker(m_character);
-        ModifyDamage(hit, m_character.GetRandomSkillFactor(shared.m_skillType));
+        var hit = HitData.Create(m_character, target, m_weapon, m_weapon.GetDamage(), m_weapon.m_shared.m_skillType, m_raiseSkillAmount);
+        hit.m_staggerMultiplier = m_staggerMultiplier;
+        ModifyDamage(hit, m_character.GetRandomSkillFactor(hit.m_skill));
         return hit;
     }
 
@@ -179,18 +168,7 @@ public class Projectile
 
     public void OnHit(Character character)
     {
-        var hit = new HitData
-        {
-            m_damage = m_damage.Clone(),
-            m_point = character.transform.position,
-            m_dir = (character.transform.position - m_owner.transform.position).normalized,
-            m_blockable = m_weapon.m_shared.m_blockable,
-            m_dodgeable = m_weapon.m_shared.m_dodgeable,
-            m_skill = m_skill,
-            m_skillRaiseAmount = m_raiseSkillAmount
-        };
-        hit.SetAttacker(m_owner);
-        character.Damage(hit);
+        character.Damage(HitData.Create(m_owner, character, m_weapon, m_damage.Clone(), m_skill, m_raiseSkillAmount));
         m_owner.RaiseSkill(m_skill, m_raiseSkillAmount);
     }
 }
@@ -304,6 +282,23 @@ public class HitData
     public Skills.SkillType m_skill;
     public float m_skillRaiseAmount = 1f;
     private Character m_attacker;
+
+    // A hit of the weapon from the attacker on the target, where the target stands.
+    internal static HitData Create(Character attacker, Character target, ItemDrop.ItemData weapon, DamageTypes damage, Skills.SkillType skill, float skillRaiseAmount)
+    {
+        var hit = new HitData
+        {
+            m_damage = damage,
+            m_point = target.transform.position,
+            m_dir = (target.transform.position - attacker.transform.position).normalized,
+            m_blockable = weapon.m_shared.m_blockable,
+            m_dodgeable = weapon.m_shared.m_dodgeable,
+            m_skill = skill,
+            m_skillRaiseAmount = skillRaiseAmount
+        };
+        hit.SetAttacker(attacker);
+        return hit;
+    }
 
     public HitData Clone()
     {
