@@ -469,20 +469,20 @@ namespace VelroTra
             if (record.IsProjectile && GetRangedInterruptBasePower(record) <= 0f) return false;
             // Without a clone the caller's hit is changed temporarily, and its point and direction
             // are restored on both the failure and success paths.
-            var originalHit = useClone ? incoming.Clone() : incoming;
-            var point = originalHit.m_point;
-            var direction = originalHit.m_dir;
-            if (forcedDirection != null && forcedDirection.Value.sqrMagnitude > 0.0001f) originalHit.m_dir = forcedDirection.Value.normalized;
+            var hit = useClone ? incoming.Clone() : incoming;
+            var point = hit.m_point;
+            var direction = hit.m_dir;
+            if (forcedDirection != null && forcedDirection.Value.sqrMagnitude > 0.0001f) hit.m_dir = forcedDirection.Value.normalized;
             // The hit is aimed at where the player's own strike landed.
-            originalHit.m_point = record.HitPoint;
-            originalHit.SetAttacker(attacker);
-            if (!WouldPerfectParrySucceed(player, originalHit, record))
+            hit.m_point = record.HitPoint;
+            hit.SetAttacker(attacker);
+            if (!WouldPerfectParrySucceed(player, hit, record))
             {
-                if (!useClone) { originalHit.m_point = point; originalHit.m_dir = direction; }
+                if (!useClone) { hit.m_point = point; hit.m_dir = direction; }
                 return false;
             }
-            var success = RunVanillaPerfectParry(player, originalHit, attacker, record, preservePlayerStagger);
-            if (!useClone) { originalHit.m_point = point; originalHit.m_dir = direction; }
+            var success = RunVanillaPerfectParry(player, hit, attacker, record, preservePlayerStagger);
+            if (!useClone) { hit.m_point = point; hit.m_dir = direction; }
             if (!success) return false;
             // Marks the record so one landed hit can counter at most once. Consumed records are
             // also pruned on the next pass.
