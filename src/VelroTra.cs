@@ -294,7 +294,7 @@ namespace VelroTra
                 if (hit == null) return;
                 hit.Serialize(ref pkg);
             }
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, RangedWindupRpc, new object[] { pkg });
+            ZRoutedRpc.instance.InvokeRoutedRPC(0L, RangedWindupRpc, pkg);
         }
 
         internal static void EndRangedWindup(Humanoid owner, Attack attack)
@@ -435,8 +435,7 @@ namespace VelroTra
             {
                 var counterDamageModifiers = new HitData.DamageModifiers();
                 counterDamageModifiers.Apply(weapon.m_shared.m_damageModifiers);
-                HitData.DamageModifier appliedModifier;
-                hit.ApplyResistance(counterDamageModifiers, out appliedModifier);
+                hit.ApplyResistance(counterDamageModifiers, out _);
             }
             var postArmor = hit.m_damage.Clone();
             postArmor.ApplyArmor(blockPower);
